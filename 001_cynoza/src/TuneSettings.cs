@@ -1,0 +1,185 @@
+using System;
+using System.Timers;
+
+namespace _cynoza
+{
+
+	public class TuneSettings
+	{
+		private string mVersion;
+
+		private string mNrCylinders;
+
+		private bool mReceivedSettingsCommand;
+
+		private DeviceConnection mConnection;
+
+		private Device mConnectedDevice;
+
+		private Timer mReadSettingsTimeoutTimer;
+
+		private LogWriter mLogWriter;
+
+		public DeviceConnection Connection
+		{
+			get
+			{
+				return mConnection;
+			}
+			set
+			{
+				mConnection = value;
+			}
+		}
+
+		public Device ConnectedDevice
+		{
+			get
+			{
+				return mConnectedDevice;
+			}
+			set
+			{
+				mConnectedDevice = value;
+			}
+		}
+
+		public string NrCylinders
+		{
+			get
+			{
+				return mNrCylinders;
+			}
+			set
+			{
+				mNrCylinders = value;
+			}
+		}
+
+		public string Version
+		{
+			get
+			{
+				return mVersion;
+			}
+			set
+			{
+				mVersion = value;
+			}
+		}
+
+		public delegate void SettingsRead(Device pDevice, TuneSettings pSettings);
+
+		public delegate void SettingsReadFailure(Device pDevice, TuneSettings pSettings);
+
+		private string mReceivedSettings = "";
+
+		/// <summary>
+		/// Hooks the receive handler and starts a 3000 ms timer before sending "\rv@\r". Success or
+		/// timeout each unhook the handler and raise their event.
+		/// </summary>
+		public void ReadSettings(DeviceConnection pConnection, Device pConnectedDevice, LogWriter pLogWriter)
+		{
+			mConnection = pConnection;
+			mConnectedDevice = pConnectedDevice;
+			mLogWriter = pLogWriter;
+			mReceivedSettingsCommand = false;
+			mConnection.CharacterReceivedEvent += OnCharacterReceived;
+			mReceivedSettings = "";
+			mReadSettingsTimeoutTimer = new Timer()
+			{
+				Interval = 3000
+			};
+			 mReadSettingsTimeoutTimer.Elapsed += OnFailureReadSettings;
+			 mReadSettingsTimeoutTimer.Start();
+			bool flag = mConnection.WriteMultiChar("\rv@\r");
+			if (!flag)
+			{
+				pLogWriter.Log("ReadSettings: Failed to write v@");
+				 // The arguments are null; the failure handler does not read them.
+				 OnFailureReadSettings(null, null);
+			}
+		}
+
+		public void OnCharacterReceived(string pChar)
+		{
+			mReceivedSettings = string.Concat(mReceivedSettings, pChar);
+			// Characters count as the reply only after the command string appears in the received
+			// text. It is then stripped, so only the reply stays in the buffer.
+			if (mReceivedSettings.Contains("\rv@\r"))
+			{
+				mReceivedSettingsCommand = true;
+				mReceivedSettings = mReceivedSettings.Replace("\rv@\r", "");
+			}
+			if (mReceivedSettingsCommand)
+			{
+				string str = pChar;
+				int length = str.Length;
+				for (int i = 0; i < length; i++)
+				{
+					char chr = str[i];
+					// The reply ends at a space, CR or form feed once the buffer holds at least 14
+					// characters.
+					if ((chr == ' ' || chr == '\r' || chr == '\f') && mReceivedSettings.Length >= 14)
+					{
+						mLogWriter.Log(string.Concat("ReadSettings: Succesfully read settings : ", mReceivedSettings));
+						// Fields are split on '-': the first is the version, the second the
+						// cylinder count.
+						string[] strArrays = mReceivedSettings.Split("-".ToCharArray(), 10);
+						mVersion = strArrays[0];
+						if (!mVersion.Contains("."))
+						{
+							// Only the first two characters are used; "12" and "123" both become
+							// "1.2".
+							mVersion = string.Concat(mVersion[0], ".", mVersion[1]);
+						}
+						mNrCylinders = strArrays[1];
+						mConnection.CharacterReceivedEvent -= OnCharacterReceived;
+						mReadSettingsTimeoutTimer.Elapsed -= OnFailureReadSettings;
+						mReadSettingsTimeoutTimer.Stop();
+						mReadSettingsTimeoutTimer.Dispose();
+						mReceivedSettingsCommand = true;
+						mReadSettingsTimeoutTimer.Stop();
+						InvokeSettingsReadEvent(mConnectedDevice, this);
+						break;
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Raised on a thread-pool thread when the timer elapses, so the failure event may fire off
+		/// the caller's thread.
+		/// </summary>
+		private void OnFailureReadSettings(object pSource, ElapsedEventArgs pE)
+		{
+			mReadSettingsTimeoutTimer.Elapsed -= OnFailureReadSettings;
+			mReadSettingsTimeoutTimer.Stop();
+			mReadSettingsTimeoutTimer.Dispose();
+			mReceivedSettings = "";
+			mReceivedSettingsCommand = false;
+			mConnection.CharacterReceivedEvent -= OnCharacterReceived;
+			InvokeSettingsReadFailureEvent(mConnectedDevice, this);
+		}
+
+		public event SettingsRead SettingsReadEvent;
+
+		public event SettingsReadFailure SettingsReadFailureEvent;
+
+		private void InvokeSettingsReadEvent(Device pDevice, TuneSettings pSettings)
+		{
+			if (SettingsReadEvent != null)
+			{
+				SettingsReadEvent(pDevice, pSettings);
+			}
+		}
+
+		private void InvokeSettingsReadFailureEvent(Device pDevice, TuneSettings pSettings)
+		{
+			if (SettingsReadFailureEvent != null)
+			{
+				SettingsReadFailureEvent(pDevice, pSettings);
+			}
+		}
+	}
+}
