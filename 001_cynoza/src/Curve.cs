@@ -147,6 +147,8 @@ namespace _cynoza
         {
             foreach (CurvePoint point in mPoints)
             {
+                double x = mCurveType == CurveType.ADVANCE ? point.RPM : point.Vacuum;
+                Console.WriteLine(Indent(pIndent) + point.Index + ": " + x + " " + point.Degrees);
             }
         }
         
