@@ -179,7 +179,7 @@ namespace _BELDETEC
 
             if (mDetectDriverInstallationDialogDialog.DialogResult == DialogResult.Cancel)
             {
-                OnFormClosing(null);
+                OnFormClosing(null, null);
             }
             else if (mDetectDriverInstallationDialogDialog.DialogResult == DialogResult.OK)
             {
@@ -779,7 +779,7 @@ namespace _BELDETEC
 
         private void FullScreen(bool pFullScreen)
         {
-            if (!pFullScreen)
+            if (pFullScreen)
             {
                 mLastSizeBeforeFullscreen = Size;
                 mLastLocationBeforeFullscreen = Location;

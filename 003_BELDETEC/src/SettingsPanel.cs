@@ -117,6 +117,7 @@ namespace _BELDETEC
         /// </summary>
         public void Resize(float pSizePercentage)
         {
+            mSizePercentage = pSizePercentage;
             Size = new Size((int)(210f * pSizePercentage), (int)(110f * pSizePercentage));
             Font = new Font("Sans Serif", 8.25f * pSizePercentage, FontStyle.Bold);
 
