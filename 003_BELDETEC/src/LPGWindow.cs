@@ -574,6 +574,12 @@ namespace _BELDETEC
         /// </summary>
         private void OnFormClosing(object sender, FormClosingEventArgs e)
         {
+            // Application.Exit raises FormClosing again under Mono; by then all is done.
+            if (mExitRequested)
+            {
+                return;
+            }
+            mExitRequested = true;
             mDeviceConnection.StopDiscovering();
 
             // In fullscreen, the geometry from before fullscreen is saved, so the next start does
@@ -611,7 +617,6 @@ namespace _BELDETEC
             // closing of window and hence application is done after the device is disconneced
             if (mConnectedDevice != null)
             {
-                mExitRequested = true;
                 mDeviceConnection.Disconnect(mConnectedDevice);
             }
             else
