@@ -33,12 +33,12 @@ namespace _Tests
         }
 
         /// <summary>
-        /// Closes each message box with pAnswer and returns their texts.
+        /// Closes each message box with pAnswer and returns their texts, which pAction sees grow.
         /// </summary>
-        public static List<string> AnswerMessageBoxes(Action pAction, DialogResult pAnswer = DialogResult.OK)
+        public static List<string> AnswerMessageBoxes(Action<List<string>> pAction, DialogResult pAnswer = DialogResult.OK)
         {
             var lTexts = new List<string>();
-            Handle(pAction, pForm =>
+            Handle(() => pAction(lTexts), pForm =>
             {
                 if (pForm.GetType().Name == "MessageBoxForm" && pForm.Visible)
                 {
@@ -70,6 +70,15 @@ namespace _Tests
         public static Button Button(Control pParent, string pText)
         {
             return Find<Button>(pParent, pButton => pButton.Text == pText);
+        }
+
+        // a left click, as the control gets it from the mouse
+        public static void Click(Control pControl)
+        {
+            typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)
+                           .Invoke(pControl, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 1, 1, 0) });
+            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                           .Invoke(pControl, new object[] { EventArgs.Empty });
         }
 
         public static object Field(object pObject, string pName)

@@ -23,6 +23,7 @@ namespace _Tests
         public readonly Dictionary<string, string> Replies = new Dictionary<string, string>();
         public Func<string, string> Answer;
         public int Connections;
+        public int Closed;
 
         public FakeController()
         {
@@ -41,14 +42,14 @@ namespace _Tests
         }
 
         /// <summary>
-        /// Lists the given adapters with the stand-in: each is (serial, description, controller).
+        /// Lists the given adapters with the stand-in: each is (serial, description, controller or port).
         /// </summary>
         public static void Plug(params object[] pDevices)
         {
             var lEntries = new List<string>();
             for (int i = 0; i < pDevices.Length; i += 3)
             {
-                lEntries.Add(pDevices[i] + "," + pDevices[i + 1] + "," + ((FakeController)pDevices[i + 2]).Port);
+                lEntries.Add(pDevices[i] + "," + pDevices[i + 1] + "," + (pDevices[i + 2] is FakeController ? ((FakeController)pDevices[i + 2]).Port : pDevices[i + 2]));
             }
             Environment.SetEnvironmentVariable(FTDI.DEVICES_VARIABLE, string.Join(";", lEntries));
         }
@@ -120,6 +121,7 @@ namespace _Tests
             catch (Exception)
             {
             }
+            Interlocked.Increment(ref Closed);
         }
 
         public void Dispose()

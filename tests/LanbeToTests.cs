@@ -57,7 +57,7 @@ namespace _Tests
             Type(lTextBox, Keys.Back, Keys.Left, Keys.Right, Keys.D0, Keys.Return);
             Assert.Equal(40, lTextBox.Value);
 
-            List<string> lMessages = Dialogs.AnswerMessageBoxes(() => Type(lTextBox, Keys.D0, Keys.D0, Keys.Return));
+            List<string> lMessages = Dialogs.AnswerMessageBoxes(pShown => Type(lTextBox, Keys.D0, Keys.D0, Keys.Return));
             Assert.Contains("Value must be between 0 and 100", Assert.Single(lMessages));
             Assert.Equal(40, lTextBox.Value);
             Assert.Equal(2, lUpdates.Count);
@@ -176,12 +176,10 @@ namespace _Tests
         }
 
         /// <summary>
-        /// Serves one version file on a port of 127.0.0.1 and returns its address.
+        /// Serves the version file of pVersion at the listener's prefixes.
         /// </summary>
-        public static string ServeVersion(HttpListener pListener, string pVersion)
+        public static void Serve(HttpListener pListener, string pVersion)
         {
-            int lPort = new Random().Next(20000, 40000);
-            pListener.Prefixes.Add("http://127.0.0.1:" + lPort + "/");
             pListener.Start();
             new Thread(() =>
             {
@@ -199,7 +197,6 @@ namespace _Tests
                 {
                 }
             }) { IsBackground = true }.Start();
-            return "http://127.0.0.1:" + lPort + "/version.xml";
         }
 
         [Fact]
@@ -207,7 +204,9 @@ namespace _Tests
         {
             using (var lListener = new HttpListener())
             {
-                string lUrl = ServeVersion(lListener, "1.2.0");
+                string lUrl = "http://127.0.0.1:" + new Random().Next(20000, 40000) + "/";
+                lListener.Prefixes.Add(lUrl);
+                Serve(lListener, "1.2.0");
                 string lDownload = "";
                 bool lTimeout = false;
                 Assert.True(CheckForUpdates.NewerAvailable(lUrl, ref lDownload, ref lTimeout, "1.1.9"));
