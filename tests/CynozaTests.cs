@@ -90,6 +90,31 @@ namespace _Tests
         }
 
         [Fact]
+        public void DeviceConnection_SimulatedInterferenceEndsAsUnplug()
+        {
+            using (var lController = new FakeController())
+            {
+                FakeController.Plug("I1", "123 LPG", lController);
+                var lConnection = new DeviceConnection();
+                Device lDevice = Connect(lConnection);
+                Device lUnplugged = null;
+                lConnection.DeviceUnpluggedEvent += pDevice => lUnplugged = pDevice;
+                lConnection.SimulateDeviceInterference = true;
+
+                // every read pass counts; past 1000 the device is dropped as after an IO error
+                DateTime lEnd = DateTime.Now.AddSeconds(20);
+                while (lController.Closed == 0 && DateTime.Now < lEnd)
+                {
+                    lController.Send("1");
+                    Thread.Sleep(2);
+                }
+                FakeController.WaitFor(() => lUnplugged != null);
+                Assert.Same(lDevice, lUnplugged);
+                lConnection.StopDiscovering();
+            }
+        }
+
+        [Fact]
         public void DeviceConnection_WritesAndReadsEEPROM()
         {
             using (var lController = new FakeController())
@@ -102,6 +127,12 @@ namespace _Tests
                 FTDI.FT232R_EEPROM_STRUCTURE lEEPROM = lConnection.ReadEEPROMDevice(lDevice);
                 Assert.Equal("Maker", lEEPROM.Manufacturer);
                 Assert.Equal("123\\LPG", lEEPROM.Description);
+
+                // on the connected device
+                lConnection.Connect(lDevice, 19200, 16, true);
+                lConnection.WriteEEPROM(new FTDI.FT232R_EEPROM_STRUCTURE { Manufacturer = "Maker", Description = "123 CNG" });
+                Assert.Equal("123 CNG", lConnection.ReadEEPROMDevice(lDevice).Description);
+                lConnection.WriteEEPROMDevice(lDevice, "Maker", "123\\LPG");
 
                 // the listing shows the new description
                 Device lRenamed = null;

@@ -57,7 +57,14 @@ namespace _Tests
         public void Send(string pText)
         {
             WaitFor(() => mClient != null);
-            mClient.Send(Encoding.ASCII.GetBytes(pText));
+            try
+            {
+                mClient.Send(Encoding.ASCII.GetBytes(pText));
+            }
+            catch (SocketException)
+            {
+                // the far end has let go; Closed tells
+            }
         }
 
         /// <summary>

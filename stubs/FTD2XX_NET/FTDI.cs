@@ -231,11 +231,37 @@ namespace FTD2XX_NET
         }
 
         /// <summary>
-        /// Nothing signals the handle: the caller's read loop polls every 100 ms.
+        /// Sets the handle whenever data is waiting, until the connection ends.
         /// </summary>
         public FT_STATUS SetEventNotification(uint pEventMask, EventWaitHandle pEventHandle)
         {
-            return OpenStatus();
+            Socket lSocket = mSocket;
+            if (lSocket == null)
+            {
+                return FT_STATUS.FT_INVALID_HANDLE;
+            }
+            new Thread(() => SignalArrivals(lSocket, pEventHandle)) { IsBackground = true }.Start();
+            return FT_STATUS.FT_OK;
+        }
+
+        private void SignalArrivals(Socket pSocket, EventWaitHandle pEventHandle)
+        {
+            try
+            {
+                while (pSocket == mSocket)
+                {
+                    if (pSocket.Poll(100000, SelectMode.SelectRead))
+                    {
+                        // readable also once the peer has closed: the reader then finds the
+                        // IO error and closes this handle, which ends the loop
+                        pEventHandle.Set();
+                        Thread.Sleep(1);
+                    }
+                }
+            }
+            catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+            {
+            }
         }
 
         #endregion
