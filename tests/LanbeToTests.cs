@@ -164,8 +164,7 @@ namespace _Tests
             // 3: lamp on and tuning, the curve image runs through the frames
             lIndicator.DataUpdate("2003");
             Assert.Equal(Color.FromArgb(0, 0, 0).ToArgb(), Painted(lIndicator).GetPixel(55, 15).ToArgb());
-            Thread.Sleep(1000);
-            Assert.True(lUpdates > 3);
+            FakeController.WaitFor(() => lUpdates > 3);
 
             lIndicator.DataUpdate("1000");
             int lStopped = lUpdates;
