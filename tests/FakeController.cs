@@ -142,6 +142,15 @@ namespace _Tests
         }
 
         /// <summary>
+        /// Lets pMilliseconds pass, pumping the window messages of this thread meanwhile.
+        /// </summary>
+        public static void Pump(int pMilliseconds)
+        {
+            DateTime lUntil = DateTime.Now.AddMilliseconds(pMilliseconds);
+            WaitFor(() => DateTime.Now > lUntil, pMilliseconds + 1000);
+        }
+
+        /// <summary>
         /// Waits for a condition, pumping the window messages of this thread meanwhile.
         /// </summary>
         public static void WaitFor(Func<bool> pCondition, int pTimeout = 5000)

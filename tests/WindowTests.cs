@@ -308,7 +308,7 @@ namespace _Tests
                 DriverAppears();
                 Assert.Equal("Device succesfully installed, connecting...", Status(lWindow));
                 FakeController.WaitFor(() => lController.Connections == 1);
-                Thread.Sleep(500);
+                FakeController.Pump(500);
                 Assert.Equal(0, lOther.Connections);
 
                 lController.Send("1A0 ");
@@ -356,7 +356,7 @@ namespace _Tests
                 LPGWindow lWindow = Start();
                 DriverAppears();
                 FakeController.WaitFor(() => lController.Received.Contains("\rv@\r"), 8000);
-                Thread.Sleep(5000);
+                FakeController.Pump(5000);
                 Assert.Single(lController.Received.Split(new[] { "\rv@\r" }, StringSplitOptions.None).Skip(1));
 
                 // live data again, then quiet: read once more
@@ -431,7 +431,7 @@ namespace _Tests
             {
                 DriverAppears();
                 FakeController.WaitFor(() => pShown.Count == 1);
-                Thread.Sleep(500);
+                FakeController.Pump(500);
             });
             Assert.Equal(new[] { "Failed to open device: FT_DEVICE_NOT_OPENED" }, lMessages);
             Environment.SetEnvironmentVariable(FTD2XX_NET.FTDI.DEVICES_VARIABLE, null);
