@@ -13,7 +13,7 @@ namespace _Tests
     public class CynozaTests
     {
         // discovers the listed adapter and connects to it as the program does
-        private static Device Connect(DeviceConnection pConnection)
+        internal static Device Connect(DeviceConnection pConnection)
         {
             Device lFound = null;
             pConnection.DeviceDiscoveredEvent += pDevice => lFound = pDevice;

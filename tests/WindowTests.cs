@@ -373,6 +373,44 @@ namespace _Tests
         }
 
         [Fact]
+        public void LPGSettings_ReadsAndUpdatesEndingEachCommandOnce()
+        {
+            using (var lController = new FakeController())
+            {
+                FakeController.Plug("L1", "123 LPG", lController);
+                lController.Replies["\rv@\r"] = "21-8-10-40-90\r";
+                var lConnection = new DeviceConnection();
+                Device lDevice = CynozaTests.Connect(lConnection);
+                var lSettings = new LPGSettings();
+                int lRead = 0, lFailed = 0, lUpdated = 0;
+                lSettings.SettingsReadEvent += (pDevice, pSettings) => lRead++;
+                lSettings.SettingsReadFailureEvent += (pDevice, pSettings) => lFailed++;
+                lSettings.ValueUpdatedEvent += (pDevice, pSettings) => lUpdated++;
+
+                lSettings.ReadSettings(lConnection, lDevice);
+                FakeController.WaitFor(() => lRead == 1);
+                Assert.Equal(new object[] { "2.1", 8, 10, 40, 90 }, new object[] { lSettings.Version, lSettings.NrCylinders,
+                             lSettings.MinValvePosition, lSettings.DefaultValvePosition, lSettings.MaxValvePosition });
+
+                lSettings.UpdateMax(95);
+                FakeController.WaitFor(() => lUpdated == 1);
+                Assert.EndsWith("\rh95@\r", lController.Received);
+
+                // silence: one failure, and an update still ends
+                lController.Echo = false;
+                lController.Replies.Clear();
+                lSettings.ReadSettings(lConnection, lDevice);
+                FakeController.WaitFor(() => lFailed == 1, 5000);
+                lSettings.UpdateMin(5);
+                FakeController.WaitFor(() => lUpdated == 2, 5000);
+                FakeController.Pump(3500);
+                Assert.Equal(new[] { 1, 1, 2 }, new[] { lRead, lFailed, lUpdated });
+                lConnection.StopDiscovering();
+                lConnection.Disconnect(lDevice);
+            }
+        }
+
+        [Fact]
         public void VacuumLimit_ReadFromTheControllerAndWrittenBack()
         {
             using (var lController = new FakeController())
