@@ -236,6 +236,15 @@ namespace _Tests
             LPGWindowSettings lSaved = LPGWindowSettingsParser.ReadSettings();
             Assert.True(lSaved.Fullscreen);
             Assert.Equal(lWindowed.Size, lSaved.WindowSize);
+
+            // started in fullscreen, leaving it gives back the saved size and place
+            lWindow = Start();
+            Assert.Equal(FormBorderStyle.None, lWindow.FormBorderStyle);
+            Key(lWindow, Keys.Escape);
+            Assert.Equal(lWindowed, lWindow.Bounds);
+            Exit(lWindow);
+            lSaved = LPGWindowSettingsParser.ReadSettings();
+            Assert.Equal(lWindowed, new Rectangle(lSaved.WindowLocation, lSaved.WindowSize));
         }
 
         [Fact]

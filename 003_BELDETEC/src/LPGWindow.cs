@@ -58,6 +58,12 @@ namespace _BELDETEC
 
             WindowState = mWindowSettings.WindowState;
 
+            // Gives the fullscreen restore and the close handler valid values even if fullscreen
+            // is never toggled.
+            mLastSizeBeforeFullscreen = Size;
+            mLastLocationBeforeFullscreen = Location;
+            mLastWindowStateBeforeFullscreen = WindowState;
+
             mBtClose.ShowWhenMouseOver = mWindowSettings.Fullscreen;
 
             if (mWindowSettings.Fullscreen)
@@ -67,12 +73,6 @@ namespace _BELDETEC
 
             // Fitted once at start. Later size changes are picked up by the resize timer.
             ResizeDashboard(Size);
-
-            // Gives the fullscreen restore and the close handler valid values even if fullscreen
-            // is never toggled.
-            mLastSizeBeforeFullscreen = Size;
-            mLastLocationBeforeFullscreen = Location;
-            mLastWindowStateBeforeFullscreen = WindowState;
 
             mLastSize = Size;
             if (Settings.Default.debugOutput)
