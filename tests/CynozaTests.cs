@@ -57,7 +57,20 @@ namespace _Tests
 
                 lConnection.Disconnect(lDevice);
                 Assert.Same(lDevice, lDisconnected);
-                lConnection.StopDiscovering();
+
+                // connected again at once: the new reader alone takes the data
+                lConnection.Connect(lDevice, 19200, 16, true);
+                var lThreads = new HashSet<int>();
+                lConnection.CharacterReceivedEvent += pChars => { lock (lThreads) lThreads.Add(Thread.CurrentThread.ManagedThreadId); };
+                lReceived = "";
+                for (int i = 0; i < 10; i++)
+                {
+                    lController.Send("z");
+                    Thread.Sleep(30);
+                }
+                FakeController.WaitFor(() => lReceived == "zzzzzzzzzz");
+                Assert.Single(lThreads);
+                Close(lConnection, lDevice);
             }
         }
 
@@ -134,6 +147,15 @@ namespace _Tests
                 Assert.Equal("123 CNG", lConnection.ReadEEPROMDevice(lDevice).Description);
                 lConnection.WriteEEPROMDevice(lDevice, "Maker", "123\\LPG");
 
+                // reading the EEPROM ends the connection, so discovery sees the adapter go
+                Device lUnplugged = null;
+                lConnection.DeviceUnpluggedEvent += pDevice => lUnplugged = pDevice;
+                lConnection.Connect(lDevice, 19200, 16, true);
+                lConnection.ReadEEPROMDevice(lDevice);
+                FakeController.Plug();
+                FakeController.WaitFor(() => lUnplugged != null);
+                FakeController.Plug("E1", "FT232R USB UART", lController);
+
                 // the listing shows the new description
                 Device lRenamed = null;
                 var lOther = new DeviceConnection();
@@ -192,6 +214,18 @@ namespace _Tests
                 lRom["002@"] = "ZZ";
                 lReader.ReadCurve(1);
                 FakeController.WaitFor(() => lFailed);
+
+                // a non-hex start-vacuum RPM fails as well, and the next read takes each reply once
+                lRom["002@"] = "14";
+                lRom["01E@"] = "ZZ";
+                lFailed = false;
+                lReader.ReadCurve(1);
+                FakeController.WaitFor(() => lFailed);
+                lRom["01E@"] = "1E";
+                lTiming = null;
+                lReader.ReadCurve(1);
+                FakeController.WaitFor(() => lTiming != null);
+                Assert.Equal(1500, lTiming.StartVacuumRPM);
                 Close(lConnection, lDevice);
             }
         }
@@ -256,6 +290,10 @@ namespace _Tests
                 bool lTimedOut = false;
                 lSender.FinishedSendingTextFileEvent += pFile => lFinished++;
                 lSender.TimeoutSendingTextFileEvent += pFile => lTimedOut = true;
+
+                // an empty file sends nothing and leaves no handler on the connection
+                lSender.Send(TextFile(""), "map", lConnection);
+                Assert.Null(Dialogs.Field(lConnection, "CharacterReceivedEvent"));
 
                 // by character, each after the echo of the one before, comments kept
                 lSender.Send(lFile, "map", lConnection);

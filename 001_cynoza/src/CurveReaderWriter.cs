@@ -164,7 +164,18 @@ namespace _cynoza
                         mReceivedCommandEcho = false;
                         string value = mCurrentData.Substring(0, mCurrentData.IndexOf(' '));
                         
-                        int valueInt = Convert.ToInt32(value, 16);
+                        int valueInt;
+                        try
+                        {
+                            valueInt = Convert.ToInt32(value, 16);
+                        }
+                        catch (Exception)
+                        {
+                            // A reply that is not hex fails the read, as for the points below.
+                            mDeviceConnection.CharacterReceivedEvent -= new DeviceConnection.CharacterReceived(OnCharacterReceivedEvent);
+                            InvokeIgnitionTimingReadingFailedEvent();
+                            return;
+                        }
                         mReadIgnitionTiming.StartVacuumRPM = valueInt * 50;
 
                         mReadingStartVacuumRPM = false;
@@ -187,7 +198,17 @@ namespace _cynoza
                         mReceivedCommandEcho = false;
                         string value = mCurrentData.Substring(0, mCurrentData.IndexOf(' '));
                         
-                        int valueInt = Convert.ToInt32(value, 16);
+                        int valueInt;
+                        try
+                        {
+                            valueInt = Convert.ToInt32(value, 16);
+                        }
+                        catch (Exception)
+                        {
+                            mDeviceConnection.CharacterReceivedEvent -= new DeviceConnection.CharacterReceived(OnCharacterReceivedEvent);
+                            InvokeIgnitionTimingReadingFailedEvent();
+                            return;
+                        }
                         mReadIgnitionTiming.MaxRPM = valueInt * 50;
 
                         mReadingMaxRPM = false;
@@ -305,9 +326,13 @@ namespace _cynoza
                         catch (Exception)
                         {
                             // A reply that is not hex makes Convert.ToInt32 throw. Detaching stops
-                            // further replies being parsed for this read.
+                            // further replies being parsed for this read. A read that has ended with
+                            // both curves is not failed by a listener's exception.
                             mDeviceConnection.CharacterReceivedEvent -= new DeviceConnection.CharacterReceived(OnCharacterReceivedEvent);
-                            InvokeIgnitionTimingReadingFailedEvent();
+                            if (mNrCurvesRead < 2)
+                            {
+                                InvokeIgnitionTimingReadingFailedEvent();
+                            }
                         }
                     }
                 }

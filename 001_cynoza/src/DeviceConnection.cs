@@ -282,7 +282,8 @@ namespace _cynoza
                     if (pStartReading)
                     {
                         // A fresh handle is created on every connect, so the read loop waits only
-                        // on signals from this session's notification.
+                        // on signals from this session's notification. The last one is let go.
+                        mDataReceivedEvent.Dispose();
                         mDataReceivedEvent = new EventWaitHandle(false, EventResetMode.AutoReset);
                         // Event mask 1 is the only notification asked for. The read loop relies on
                         // it and on its 100 ms wait timeout.
@@ -362,14 +363,16 @@ namespace _cynoza
             {
                 InvokeDebugMessageEvent("FTDI Write Status ERROR: " + mStatus);
 
-                // On a write error the port and device are reset and the port is cycled. The
-                // caller gets false and a disconnected event, but mConnectedDevice stays set.
+                // On a write error the port and device are reset and the port is cycled, then
+                // closed. The caller gets false and a disconnected event, and discovery finds the
+                // device again as new.
                 mFTDI.ResetPort();
                 mFTDI.ResetDevice();
 
-                InvokeDeviceDisconnectedEvent(mConnectedDevice);
-
                 mFTDI.CyclePort();
+
+                mDevices.Remove(mConnectedDevice);
+                Disconnect(mConnectedDevice);
 
                 return false;
             }
@@ -390,12 +393,11 @@ namespace _cynoza
         // are missed by the Xbee, causing it to fail to enter AT mode
         public bool WriteMultiChar(string pData)
         {
-            // The result is that of the last char only. An empty string returns false, and a
-            // failure on an earlier char is hidden if a later write works.
-            var lResult = false;
+            // True only when every char was written. An empty string returns false.
+            var lResult = pData.Length > 0;
             foreach (char lChar in pData)
             {
-                lResult = Write(lChar.ToString());
+                lResult &= Write(lChar.ToString());
                 // 20 ms between chars, so a 3-char string takes at least 60 ms.
                 Thread.Sleep(20);
             }
@@ -490,14 +492,15 @@ namespace _cynoza
         private void ReadData(Object pSender, DoWorkEventArgs pEventArgs)
         {
             uint lBytesReady = 0;
-            // The loop ends only when mReadFromDevice turns false. Disconnect clears it, and the
-            // check after the wait stops the loop before the port is used again.
-            while (mReadFromDevice)
+            // The loop ends when mReadFromDevice turns false or this worker is no longer the
+            // reader. Disconnect does both, and the check after the wait stops the loop before the
+            // port is used again, also when Connect has started a new reader meanwhile.
+            while (mReadFromDevice && mDataReceivedHandler == pSender)
             {
                 // The wait times out after 100 ms, so the flag is seen within about that long even
                 // when no data arrives.
                 mDataReceivedEvent.WaitOne(100, false);
-                if (!mReadFromDevice) break;
+                if (!mReadFromDevice || mDataReceivedHandler != pSender) break;
 
                 if (mSimulateDeviceInterference)
                 {
@@ -512,8 +515,7 @@ namespace _cynoza
                     mStatus != FTDI.FT_STATUS.FT_OK)
                 {
 
-                    // Other status errors fall through to the read below, using the byte count
-                    // left over from an earlier pass.
+                    // Other status errors skip this pass, so no byte count is read from them.
                     if ((mSimulateDeviceInterference && mErrorCounter > mNrCharsBeforeError) ||
                         mStatus == FTDI.FT_STATUS.FT_IO_ERROR)
                     {
@@ -530,7 +532,7 @@ namespace _cynoza
                         mUpdateDevicesChanged = true;
                         continue;
                     }
-
+                    continue;
                 }
 
                 if (lBytesReady > 0)
@@ -540,9 +542,13 @@ namespace _cynoza
                     var lBytesRead = (UInt32)0;
 
                     mStatus = mFTDI.Read(lData, lBytesReady, ref lBytesRead);
+                    if (mStatus != FTDI.FT_STATUS.FT_OK)
+                    {
+                        continue;
+                    }
 
-                    // Convert bytes to characters
-                    var lChars = mASCIIEncoding.GetChars(lData);
+                    // Convert the bytes read to characters
+                    var lChars = mASCIIEncoding.GetChars(lData, 0, (int)lBytesRead);
 
                     var lResult = ParseData(lChars);
 
@@ -550,7 +556,7 @@ namespace _cynoza
                 }
             }
 
-            if (mDataReceivedHandler != null)
+            if (mDataReceivedHandler == pSender)
             {
                 mDataReceivedHandler.Dispose();
                 mDataReceivedHandler = null;
@@ -613,46 +619,49 @@ namespace _cynoza
 
         public FTDI.FT232R_EEPROM_STRUCTURE ReadEEPROMDevice(Device pDevice)
         {
-            // Any open session is closed first, since the same FTDI handle is reused for the
-            // EEPROM open.
-            if (mConnectedDevice != null)
+            lock (mLock)
             {
+                // Any open session is disconnected first, since the same FTDI handle is reused for
+                // the EEPROM open.
+                if (mConnectedDevice != null)
+                {
+                    Disconnect(mConnectedDevice);
+                }
+
+                // Only devices already in the discovery list are read. Others return null without
+                // opening anything.
+                if (!mDevices.Contains(pDevice))
+                {
+                    return null;
+                }
+
+                if (mFTDI.IsOpen)
+                {
+                    InvokeDebugMessageEvent("Opening EEPROM read while still open!!!!: ");
+                }
+
+                mStatus = mFTDI.OpenBySerialNumber(pDevice.SerialNumber);
+                if (mStatus != FTDI.FT_STATUS.FT_OK)
+                {
+                    InvokeDebugMessageEvent("Failed to open device for EEPROM Read: " + mStatus);
+                    mFTDI.Close();
+                    return null;
+                }
+
+                var lEEPROM = new FTDI.FT232R_EEPROM_STRUCTURE();
+                mStatus = mFTDI.ReadFT232REEPROM(lEEPROM);
+                if (mStatus != FTDI.FT_STATUS.FT_OK)
+                {
+                    mFTDI.Close();
+                    InvokeDebugMessageEvent("Failed to read EEPROM: " + mStatus);
+                    return null;
+                }
+
+                // The handle is closed on every path, so a connected device must call Connect again
+                // after this.
                 mFTDI.Close();
+                return lEEPROM;
             }
-
-            // Only devices already in the discovery list are read. Others return null without
-            // opening anything.
-            if (!mDevices.Contains(pDevice))
-            {
-                return null;
-            }
-
-            if (mFTDI.IsOpen)
-            {
-                InvokeDebugMessageEvent("Opening EEPROM read while still open!!!!: ");
-            }
-
-            mStatus = mFTDI.OpenBySerialNumber(pDevice.SerialNumber);
-            if (mStatus != FTDI.FT_STATUS.FT_OK)
-            {
-                InvokeDebugMessageEvent("Failed to open device for EEPROM Read: " + mStatus);
-                mFTDI.Close();
-                return null;
-            }
-
-            var lEEPROM = new FTDI.FT232R_EEPROM_STRUCTURE();
-            mStatus = mFTDI.ReadFT232REEPROM(lEEPROM);
-            if (mStatus != FTDI.FT_STATUS.FT_OK)
-            {
-                mFTDI.Close();
-                InvokeDebugMessageEvent("Failed to read EEPROM: " + mStatus);
-                return null;
-            }
-
-            // The handle is closed on every path, so a connected device must call Connect again
-            // after this.
-            mFTDI.Close();
-            return lEEPROM;
         }
 
         public void WriteEEPROMDevice(Device pDevice, string pManufacturer, string pProductDescription)
@@ -661,7 +670,7 @@ namespace _cynoza
             {
                 if (mConnectedDevice != null)
                 {
-                    mFTDI.Close();
+                    Disconnect(mConnectedDevice);
                 }
                 // Only 232R devices have this EEPROM layout. Other types return without a message.
                 if (pDevice.Type != FTDI.FT_DEVICE.FT_DEVICE_232R)

@@ -33,8 +33,11 @@ namespace _cynoza
                 // -----------------------------------------------
                 public static void StartDriverPolling()
                 {
-                        // Calling Start twice replaces the timer without stopping the old one,
-                        // which then keeps firing.
+                        // Calling Start again stops the timer it replaces.
+                        if (mDriverInstalledTimer != null)
+                        {
+                                StopDriverPolling();
+                        }
                         mDriverInstalledTimer = new System.Timers.Timer();
                         mDriverInstalledTimer.Interval = 500;
                         mDriverInstalledTimer.Elapsed += new System.Timers.ElapsedEventHandler(DriverInstalledTimerElapsed);
@@ -100,11 +103,12 @@ namespace _cynoza
                 // -----------------------------------------------
                 private static void InvokeDriverInstalledEvent()
                 {
-                        // The event is read twice here, so a handler removed between the check and
-                        // the call can cause a NullReferenceException.
-                        if (DriverInstalledEvent != null)
+                        // The event is read once, so a handler removed on another thread after the
+                        // check is still called safely.
+                        DriverInstalled handler = DriverInstalledEvent;
+                        if (handler != null)
                         {
-                                DriverInstalledEvent();
+                                handler();
                         }
                 }
         }

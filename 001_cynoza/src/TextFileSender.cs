@@ -28,13 +28,13 @@ namespace _cynoza
         private List<string> mChunks = new List<string>();
 
         private DeviceConnection mDeviceConnection;
-        private static FileInfo mFile;
+        private FileInfo mFile;
         private bool mSending;
         private string mText;
         private int mTextIndex;
         private char[] mTextChars;
         private Timer mTimeoutTimer;
-        private static DateTime mLastEchoReceived;
+        private DateTime mLastEchoReceived;
 
         private int mChunkIndex;
         private string mCurrentChunk;
@@ -55,8 +55,6 @@ namespace _cynoza
         public void Send(FileInfo pFile, string pName, DeviceConnection pConnection, int pChunkSize, bool pSkipComments, bool pFilterEofChar)
         {
             mDeviceConnection = pConnection;
-            mDeviceConnection.DeviceDisconnectedEvent += new DeviceConnection.DeviceDisconnected(DeviceDisconnectedEvent);
-            mDeviceConnection.CharacterReceivedEvent += new DeviceConnection.CharacterReceived(CharacterReceivedEvent);
             mFile = pFile;
 
             mTextIndex = 0;
@@ -73,6 +71,11 @@ namespace _cynoza
 
             if (mLines.Count > 0)
             {
+                // The handlers are hooked only when there is something to send, so an empty or
+                // unreadable file leaves none behind.
+                mDeviceConnection.DeviceDisconnectedEvent += new DeviceConnection.DeviceDisconnected(DeviceDisconnectedEvent);
+                mDeviceConnection.CharacterReceivedEvent += new DeviceConnection.CharacterReceived(CharacterReceivedEvent);
+
                 // Checks every 200 ms; the transfer is abandoned once more than 5 s pass without a
                 // matching echo.
                 mTimeoutTimer = new Timer(TimeoutTextFile, null, 200, 200);
@@ -119,7 +122,9 @@ namespace _cynoza
                 }
                 else
                 {
-                    CreateChunks(mText, mChunks);
+                    // Comments are taken out before the text is cut, so one that follows a word
+                    // directly is not sent inside that word's chunk.
+                    CreateChunks(pSkipComments ? FilterComments(mText) : mText, mChunks);
 
                     if (pSkipComments)
                     {

@@ -20,6 +20,12 @@ namespace _cynoza
 
 		private LogWriter mLogWriter;
 
+		// Set while a read is under way. The reply and the timeout each end the read only if it
+		// is still set, so one read raises one event.
+		private bool mReading;
+
+		private readonly object mLock = new object();
+
 		public DeviceConnection Connection
 		{
 			get
@@ -84,6 +90,7 @@ namespace _cynoza
 			mConnectedDevice = pConnectedDevice;
 			mLogWriter = pLogWriter;
 			mReceivedSettingsCommand = false;
+			mReading = true;
 			mConnection.CharacterReceivedEvent += OnCharacterReceived;
 			mReceivedSettings = "";
 			mReadSettingsTimeoutTimer = new Timer()
@@ -122,6 +129,14 @@ namespace _cynoza
 					// characters.
 					if ((chr == ' ' || chr == '\r' || chr == '\f') && mReceivedSettings.Length >= 14)
 					{
+						lock (mLock)
+						{
+							if (!mReading)
+							{
+								break;
+							}
+							mReading = false;
+						}
 						mLogWriter.Log(string.Concat("ReadSettings: Succesfully read settings : ", mReceivedSettings));
 						// Fields are split on '-': the first is the version, the second the
 						// cylinder count.
@@ -153,6 +168,14 @@ namespace _cynoza
 		/// </summary>
 		private void OnFailureReadSettings(object pSource, ElapsedEventArgs pE)
 		{
+			lock (mLock)
+			{
+				if (!mReading)
+				{
+					return;
+				}
+				mReading = false;
+			}
 			mReadSettingsTimeoutTimer.Elapsed -= OnFailureReadSettings;
 			mReadSettingsTimeoutTimer.Stop();
 			mReadSettingsTimeoutTimer.Dispose();

@@ -78,8 +78,8 @@ namespace _cynoza
             query.Condition = @"TargetInstance ISA 'Win32_USBControllerDevice' ";
             mCreateEventWatcher = new ManagementEventWatcher(mScope, query);
             mCreateEventWatcher.EventArrived += new EventArrivedEventHandler(OnEventWatcherDeviceCreated);
-            // From here on OnEventWatcherDeviceCreated may run concurrently with ListDevices and
-            // add to the same list.
+            // From here on OnEventWatcherDeviceCreated may run concurrently with ListDevices, so
+            // the list is only used under its lock.
             mCreateEventWatcher.Start();
 
 
@@ -106,7 +106,7 @@ namespace _cynoza
         {
             
 
-            mCreateEventWatcher.EventArrived -= new EventArrivedEventHandler(OnEventWatcherDeviceDeleted);
+            mCreateEventWatcher.EventArrived -= new EventArrivedEventHandler(OnEventWatcherDeviceCreated);
             mCreateEventWatcher.Stop();
 
             mDeleteEventWatcher.EventArrived -= new EventArrivedEventHandler(OnEventWatcherDeviceDeleted);
@@ -141,7 +141,10 @@ namespace _cynoza
 
                     string deviceId = result.GetPropertyValue("PNPDeviceID").ToString();
 
-                    mUSBDevices.Add(new USBDevice(comPort, deviceId));
+                    lock (mUSBDevices)
+                    {
+                        mUSBDevices.Add(new USBDevice(comPort, deviceId));
+                    }
 
                     InvokeDebugMessageEvent("ListPnpDevices Device: " + name + " at COM port " + comPort);
 
@@ -182,8 +185,9 @@ namespace _cynoza
 
             ObjectQuery query = new ObjectQuery("Select * from Win32_USBControllerDevice");
             ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
+            ManagementObjectCollection results = searcher.Get();
 
-            foreach (ManagementObject result in searcher.Get())
+            foreach (ManagementObject result in results)
             {
                 // Dependent holds a WMI object path that is bound here to the actual PnP device.
                 ManagementObject device = new ManagementObject(result["Dependent"].ToString());
@@ -205,7 +209,10 @@ namespace _cynoza
 
                         USBDevice usbDevice = new USBDevice(comPort, serial);
 
-                        mUSBDevices.Add(usbDevice);
+                        lock (mUSBDevices)
+                        {
+                            mUSBDevices.Add(usbDevice);
+                        }
 
 
                         // list device properties
@@ -218,14 +225,17 @@ namespace _cynoza
                 }
                 finally
                 {
-                    // The device object is disposed on every path, including when a property read
-                    // throws.
+                    // The device and result objects are disposed on every path, including when a
+                    // property read throws.
                     if (device != null)
                     {
                         device.Dispose();
                     }
+                    result.Dispose();
                 }
             }
+            results.Dispose();
+            searcher.Dispose();
         }
 
         /// <summary>
@@ -283,7 +293,8 @@ namespace _cynoza
         {
             if (pSerial.Contains("&"))
             {
-                byte[] bytes = GetHexStringBytes(pSerial);
+                // The ampersands only separate the hex text; they are no digits of it.
+                byte[] bytes = GetHexStringBytes(pSerial.Replace("&", string.Empty));
 
                 if (bytes.Length > 0)
                 {
@@ -345,7 +356,10 @@ namespace _cynoza
 
                         USBDevice usbDevice = new USBDevice(comPort, serial);
 
-                        mUSBDevices.Add(usbDevice);
+                        lock (mUSBDevices)
+                        {
+                            mUSBDevices.Add(usbDevice);
+                        }
                     }
                 }
             }
@@ -376,14 +390,18 @@ namespace _cynoza
 
                 InvokeDebugMessageEvent("USBDetector FTDI device removed : serial " + serial + "\n" + dependent);
 
-                // Nothing is ever removed from mUSBDevices here, so the list only grows for the
-                // lifetime of the detector.
+                // The removed device is taken out of mUSBDevices, so a replug is listed afresh.
                 if (usbDevice == null)
                 {
                     InvokeDebugMessageEvent("USBDetector UNKNOWN FTDI Device deleted " + dependent);  
                 }
                 else
                 {
+                    lock (mUSBDevices)
+                    {
+                        mUSBDevices.Remove(usbDevice);
+                    }
+
                     if (mConnectedDevice != null &&
                         usbDevice.DeviceId.Contains(mConnectedDevice.SerialNumber.ToUpper()))
                     {
@@ -402,11 +420,14 @@ namespace _cynoza
         {
             // Returns the first match by substring, so a short serial can match a longer ID that
             // merely contains it.
-            foreach (USBDevice usbDevice in mUSBDevices)
+            lock (mUSBDevices)
             {
-                if (usbDevice.DeviceId.Contains(pSerial))
+                foreach (USBDevice usbDevice in mUSBDevices)
                 {
-                    return usbDevice;
+                    if (usbDevice.DeviceId.Contains(pSerial))
+                    {
+                        return usbDevice;
+                    }
                 }
             }
             return null;

@@ -46,16 +46,21 @@ namespace _cynoza
 
 			Stream manifestResourceStream = Assembly.GetCallingAssembly().GetManifestResourceStream(str);
 			XmlSchema xmlSchema = XmlSchema.Read(manifestResourceStream, fSchema_ValidationEventHandler);
+			manifestResourceStream.Close();
 
-			// Any exception from Add is ignored, and Compile still runs on whatever the shared set
-			// holds.
+			// An exception from Add is passed on to the caller, so no validation runs without
+			// the schema.
 			try
 			{
 				fSchema.Add(xmlSchema);
 			}
 			catch (Exception)
 			{
+				throw;
 			}
+			// The shared set keeps one subscription of the handler, however many instances there
+			// are.
+			fSchema.ValidationEventHandler -= fSchema_ValidationEventHandler;
 			fSchema.ValidationEventHandler += fSchema_ValidationEventHandler;
 			fSchema.Compile();
 		}
