@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -30,6 +31,8 @@ namespace _Tests
             {
                 g.Clear(Color.Black);
                 pValue.Paint(g);
+                // what is drawn next is not moved
+                Assert.True(g.Transform.IsIdentity);
             }
             return lBitmap;
         }
@@ -61,6 +64,20 @@ namespace _Tests
             Assert.Contains("Value must be between 0 and 100", Assert.Single(lMessages));
             Assert.Equal(40, lTextBox.Value);
             Assert.Equal(2, lUpdates.Count);
+
+            // cleared text commits 0, which the "#" format shows as no text
+            Type(lTextBox, Keys.Back, Keys.Back, Keys.Back, Keys.Return);
+            Assert.Equal(new[] { 45.0, 40.0, 0.0 }, lUpdates);
+
+            // with Shift pressed once, Right at the end of the text selects nothing, and the box paints
+            Dialogs.Click(lTextBox);
+            Type(lTextBox, Keys.D7, Keys.Shift | Keys.ShiftKey, Keys.End, Keys.Right);
+            using (var lBitmap = new Bitmap(40, 17))
+            using (Graphics g = Graphics.FromImage(lBitmap))
+            {
+                typeof(Control).GetMethod("OnPaint", BindingFlags.NonPublic | BindingFlags.Instance)
+                               .Invoke(lTextBox, new object[] { new PaintEventArgs(g, new Rectangle(0, 0, 40, 17)) });
+            }
         }
 
         private static FloatValue Gauge(Image pFace)
@@ -116,6 +133,12 @@ namespace _Tests
             Assert.Equal(Color.FromArgb(0, 0, 0).ToArgb(), lPicture.GetPixel(65, 70).ToArgb());
             Assert.Equal(Color.FromArgb(0, 90, 0).ToArgb(), lPicture.GetPixel(75, 70).ToArgb());
             Assert.Equal(Color.FromArgb(0, 50, 0).ToArgb(), lPicture.GetPixel(85, 70).ToArgb());
+
+            // below the minimum input the readout shows 000
+            lGauge.SetInputValue(-100);
+            lGauge.SetInputValue(-100);
+            Assert.True(lGauge.CurrentValue < 0);
+            Assert.Equal(Color.FromArgb(0, 0, 0).ToArgb(), Painted(lGauge).GetPixel(85, 70).ToArgb());
         }
 
         [Fact]

@@ -136,6 +136,24 @@ namespace _Tests
             FakeController.WaitFor(() => lWindow.IsDisposed);
             Assert.True(File.Exists(LPGWindowSettingsParser.SettingsFile));
             Assert.Null(mDriverInstalledEvent.GetValue(null));
+
+            // a start whose UI thread is busy for a while still warns once
+            mDriverInstalledEvent.SetValue(null, null);
+            lWindow = new LPGWindow();
+            lWindow.Show();
+            Thread.Sleep(700);
+            var lWarnings = new HashSet<Form>();
+            Dialogs.Handle(() => FakeController.Pump(1500), pForm =>
+            {
+                // the newest first, as modal dialogs close
+                if (pForm == Application.OpenForms.OfType<SafetyWarningDialog>().LastOrDefault(pDialog => pDialog.Visible))
+                {
+                    lWarnings.Add(pForm);
+                    Dialogs.Button(pForm, "Yes").PerformClick();
+                }
+            });
+            Assert.Single(lWarnings);
+            Exit(lWindow);
         }
 
         [Fact]
@@ -349,6 +367,13 @@ namespace _Tests
                 Assert.Contains("\rc6@\r", lController.Received);
                 Assert.Equal(6, lCylinders.Value);
                 Assert.Contains("Settings read succesfully: 1.2", File.ReadAllText(lLog));
+
+                // a valve position takes all three digits of 100
+                lController.Replies["\rv@\r"] = "12-6-20-45-100\r";
+                SmoothTextBox lMaximum = Field(lWindow, "Maximum TextBox");
+                Assert.Empty(Dialogs.AnswerMessageBoxes(pShown => Type(lWindow, lMaximum, Keys.D1, Keys.D0, Keys.D0, Keys.Return)));
+                FakeController.WaitFor(() => lController.Received.Contains("\rh100@\r") && lMaximum.Enabled, 8000);
+                Assert.Equal(100, lMaximum.Value);
 
                 // the controller is let go before the program ends
                 Exit(lWindow);

@@ -92,9 +92,11 @@ namespace _BELDETEC
             mDashboardPanel.Location = new System.Drawing.Point(Size.Width/2 - mDashboardPanel.Width/2, 0);
 
             BringToFront();
-            // Code to check if the user has read the safety warning
+            // Code to check if the user has read the safety warning. The timer elapses once, so
+            // the warning is queued once however long the UI thread is busy.
             mWarningTimer = new System.Timers.Timer();
             mWarningTimer.Interval = 200;
+            mWarningTimer.AutoReset = false;
             mWarningTimer.Elapsed += OnWarningTimerElapsed;
             mWarningTimer.Start();
         }

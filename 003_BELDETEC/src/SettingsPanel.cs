@@ -64,15 +64,15 @@ namespace _BELDETEC
             mNrCylindersTextBox.MaxDigits = 1;
 
             mMinimumTextBox.DisplayFormat = "0";
-            // Valve positions show as whole numbers of up to two digits. Their ranges are set
-            // later in UpdateSettings.
-            mMinimumTextBox.MaxDigits = 2;
+            // Valve positions show as whole numbers of up to three digits, for 0 to 100. Their
+            // ranges are set later in UpdateSettings.
+            mMinimumTextBox.MaxDigits = 3;
 
             mDefaultTextBox.DisplayFormat = "0";
-            mDefaultTextBox.MaxDigits = 2;
+            mDefaultTextBox.MaxDigits = 3;
 
             mMaximumTextBox.DisplayFormat = "0";
-            mMaximumTextBox.MaxDigits = 2;
+            mMaximumTextBox.MaxDigits = 3;
 
             mNrCylindersTextBox.ValueUpdateEvent += new SmoothTextBox.ValueUpdate(NrCylindersTextBoxValueUpdateEvent);
             mNrCylindersTextBox.Click += new EventHandler(NrCylindersTextBoxClick);
@@ -161,8 +161,8 @@ namespace _BELDETEC
             // Maximum's floor is the default, not the minimum, so it can never be set below
             // Default.
             mMaximumTextBox.MininumValue = pSettings.DefaultValvePosition;
-            // Maximum has no upper neighbour, so its ceiling is fixed at 100, which fits the
-            // two-digit-plus-one range the box shows.
+            // Maximum has no upper neighbour, so its ceiling is fixed at 100, which the box's three
+            // digits show.
             mMaximumTextBox.MaximumValue = 100;
         }
 
@@ -198,20 +198,23 @@ namespace _BELDETEC
             // Clears a black strip behind the title so the rounded border drawn above is broken
             // where the text sits. The strip starts 3 units left of the text and is 5 pixels wider
             // than it, so the line is cut on both sides.
-            e.Graphics.Clip = new Region(new Rectangle((int)(22 * mSizePercentage), (int)(3 * mSizePercentage),
-                                                       (int)stringSize.Width + 5, (int)stringSize.Height));
+            e.Graphics.SetClip(new Rectangle((int)(22 * mSizePercentage), (int)(3 * mSizePercentage),
+                                             (int)stringSize.Width + 5, (int)stringSize.Height));
             // Black is used here rather than BackColor, so the gap only blends in while the
             // background stays black.
             e.Graphics.Clear(Color.Black);
             // Restores the earlier clip so the title text itself is not limited to the cleared
             // strip.
             e.Graphics.Clip = backup;
+            backup.Dispose();
 
             e.Graphics.DrawString(Text, Font, whiteBrush,
                 new RectangleF(25 * mSizePercentage, 3 * mSizePercentage, stringSize.Width, stringSize.Height), format);
 
             whiteBrush.Dispose();
             whitePen.Dispose();
+            format.Dispose();
+            roundRect.Dispose();
         }
 
         #region Component Designer generated code

@@ -39,15 +39,13 @@ namespace _cynoza
 
             //we have an arbitrarily sized image... scale it to fit with previously computed bounds.
             Bitmap bm = new Bitmap(newWidth, newHeight, PixelFormat.Format32bppPArgb);
-            Graphics newG = Graphics.FromImage(bm);
-
-            ImageAttributes imageAttributes = new ImageAttributes();
-
-            // Draws the image in the specified size with quality mode set to HighQuality
-            newG.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-            newG.DrawImage(pImgageToResize, 0, 0, newWidth, newHeight);
-
-            newG.Dispose();
+            using (Graphics newG = Graphics.FromImage(bm))
+            using (ImageAttributes imageAttributes = new ImageAttributes())
+            {
+                // Draws the image in the specified size with quality mode set to HighQuality
+                newG.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                newG.DrawImage(pImgageToResize, 0, 0, newWidth, newHeight);
+            }
             return bm;
         }
     }   

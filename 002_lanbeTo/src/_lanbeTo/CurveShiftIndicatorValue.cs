@@ -96,6 +96,14 @@ namespace _lanbeTo
             int lWidth, lHeight;
 
             this.Size = pNewSize;
+            // the images of the last size are let go as they are replaced
+            if (mLightSon != null)
+            {
+                mLightSon.Dispose();
+                mLightSoff.Dispose();
+                mNormalCurve1.Dispose();
+                mNormalCurve2.Dispose();
+            }
             mLightSon = ImageUtil.ResizeImage(mFileLightSon, Size,
                                              ref mSizePercentage);
 
@@ -117,25 +125,31 @@ namespace _lanbeTo
             mNormalCurve = mNormalCurve1;
 
             // the timer thread indexes the tune lists, so it is stopped before they are cleared
-            // and refilled, and restarted at frame 0 afterwards.
+            // and refilled, and restarted at frame 0 afterwards. A tick already under way waits
+            // for the lock.
             if (mIsTuning)
                 StopAnimation();
 
-            mCurve1TuneImages.Clear();
-            mCurve2TuneImages.Clear();
-
-            foreach (Image image in mFileCurve1TuneImages)
+            lock (mCurve1TuneImages)
             {
-                mCurve1TuneImages.Add(ImageUtil.ResizeImage(image,
-                                                  new Size(lWidth, lHeight),
-                                                  ref mSizePercentage));
-            }
+                mCurve1TuneImages.ForEach(image => image.Dispose());
+                mCurve2TuneImages.ForEach(image => image.Dispose());
+                mCurve1TuneImages.Clear();
+                mCurve2TuneImages.Clear();
 
-            foreach (Image image in mFileCurve2TuneImages)
-            {
-                mCurve2TuneImages.Add(ImageUtil.ResizeImage(image,
-                                                  new Size(lWidth, lHeight),
-                                                  ref mSizePercentage));
+                foreach (Image image in mFileCurve1TuneImages)
+                {
+                    mCurve1TuneImages.Add(ImageUtil.ResizeImage(image,
+                                                      new Size(lWidth, lHeight),
+                                                      ref mSizePercentage));
+                }
+
+                foreach (Image image in mFileCurve2TuneImages)
+                {
+                    mCurve2TuneImages.Add(ImageUtil.ResizeImage(image,
+                                                      new Size(lWidth, lHeight),
+                                                      ref mSizePercentage));
+                }
             }
 
             if (mIsTuning)
@@ -181,19 +195,22 @@ namespace _lanbeTo
         {
             if (mWaitCounter == 0)
             {
-                mAnimationIndex++;
-
-                // the wrap uses curve 1's frame count for both curves, so the two lists must be
-                // the same length.
-                if (mAnimationIndex == mCurve1TuneImages.Count)
+                lock (mCurve1TuneImages)
                 {
-                    mAnimationIndex = 0;
-                }
+                    mAnimationIndex++;
 
-                if (mActiveCurve == 1)
-                    mTuneCurve = mCurve1TuneImages[mAnimationIndex];
-                if (mActiveCurve == 2)
-                    mTuneCurve = mCurve2TuneImages[mAnimationIndex];
+                    // the wrap uses curve 1's frame count for both curves, so the two lists must
+                    // be the same length.
+                    if (mAnimationIndex == mCurve1TuneImages.Count)
+                    {
+                        mAnimationIndex = 0;
+                    }
+
+                    if (mActiveCurve == 1)
+                        mTuneCurve = mCurve1TuneImages[mAnimationIndex];
+                    if (mActiveCurve == 2)
+                        mTuneCurve = mCurve2TuneImages[mAnimationIndex];
+                }
 
                 OnValueUpdateEvent(Key, CurrentValue);
 
@@ -340,6 +357,9 @@ namespace _lanbeTo
                 pG.DrawImageUnscaled(lCurveImage, 0, 0);
 
             lMatrixCurve.Translate(-mLocationCurve.X, -mLocationCurve.Y);
+            pG.Transform = lMatrixCurve;
+            lMatrix.Dispose();
+            lMatrixCurve.Dispose();
         }
 
         #endregion

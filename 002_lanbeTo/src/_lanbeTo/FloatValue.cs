@@ -118,6 +118,12 @@ namespace _lanbeTo
             this.Size = pNewSize;
 
             //mSizePercentage is out variable
+            if (mBackgroundBrush != null)
+            {
+                // the brush and face of the last size are let go
+                mBackgroundBrush.Dispose();
+                mBackgroundImage.Dispose();
+            }
             mBackgroundImage = ImageUtil.ResizeImage(mFileBackgroundImage, Size, ref mSizePercentage);
             mBackgroundBrush = new TextureBrush(mBackgroundImage);
 
@@ -350,6 +356,8 @@ namespace _lanbeTo
                 p.AddEllipse(0, 0, mBackgroundImage.Width, mBackgroundImage.Height);
                 Region r = new Region(p);
                 g.SetClip(r, CombineMode.Replace);
+                r.Dispose();
+                p.Dispose();
 
                 g.CompositingQuality = CompositingQuality.HighQuality;
 
@@ -378,9 +386,9 @@ namespace _lanbeTo
                         // three digits, e.g. 4.5 gives "045".
                         digitValue = mCustomDigitValue * 10;
                     }
-                    // The readout expects a value from 0 to 999; a negative value or one with four
-                    // digits shifts or breaks the digit parsing.
-                    string strDigit = String.Format("{000:000}", digitValue);
+                    // The readout shows 0 to 999; a value outside that range is shown at the
+                    // nearer end, so the text always has three digits.
+                    string strDigit = String.Format("{000:000}", Math.Max(0, Math.Min(999, digitValue)));
 
                     //do first digit
                     int d1 = int.Parse(strDigit.Substring(0,1));
@@ -469,6 +477,8 @@ namespace _lanbeTo
             }
 
             itm.Translate(-this.Location.X, (float)-this.Location.Y);
+            g.Transform = itm;
+            itm.Dispose();
             g.ResetClip();
         }
     }

@@ -63,10 +63,9 @@ namespace _lanbeTo
         {
             this.Size = pNewSize;
             mLightEon = ImageUtil.ResizeImage(mFileLightEon, Size, ref mSizePercentage);
-            // Resize takes the size from the "on" image, while the constructor takes it from the
-            // "off" image, so the two agree only when those images are the same size.
-            int w = (int)(mFileLightEon.Size.Width * base.SizePercentage);
-            int h = (int)(mFileLightEon.Size.Height * base.SizePercentage);
+            // As in the constructor, the other three images are sized from the "off" image.
+            int w = (int)(mFileLightEoff.Size.Width * base.SizePercentage);
+            int h = (int)(mFileLightEoff.Size.Height * base.SizePercentage);
             mLightEoff = ImageUtil.ResizeImage(mFileLightEoff, new Size(w, h), ref mSizePercentage);
             mLightLoff = ImageUtil.ResizeImage(mFileLightLoff, new Size(w, h), ref mSizePercentage);
             mLightLon = ImageUtil.ResizeImage(mFileLightLon, new Size(w, h), ref mSizePercentage);
@@ -149,6 +148,9 @@ namespace _lanbeTo
             g.DrawImageUnscaled(imgL, 0, 0);
             //reset
             itm2.Translate((float)-mLocationL.X, (float)-mLocationL.Y);
+            g.Transform = itm2;
+            itm.Dispose();
+            itm2.Dispose();
 
         }
     }

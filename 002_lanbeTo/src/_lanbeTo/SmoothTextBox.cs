@@ -194,8 +194,9 @@ namespace _lanbeTo
                     mText = mValue.ToString(mDisplayFormat);
                                     
                     // For some reason the mValue gets one decimal more it seems just formatting it caused issues 
-                    //and did't changed it back
-                    mValue = float.Parse(mText);
+                    //and did't changed it back. A value that formats to empty text, as 0 does with
+                    // "#", counts as 0.
+                    mValue = mText.Length > 0 ? float.Parse(mText) : 0;
                     mCaretIndex = mText.Length;
                     
 
@@ -241,7 +242,7 @@ namespace _lanbeTo
                         mCaretIndex = mSelectionStartIndex;
                         mSelectionStartIndex = -1;
                     }
-                    else if (mText.Length > 0)
+                    else if (mCaretIndex > 0)
                     {
                         mText = mText.Remove(mCaretIndex - 1, 1);
 
@@ -295,8 +296,8 @@ namespace _lanbeTo
                 else if (e.KeyCode == Keys.Right)
                 {
                     // with Shift flagged, Right selects the single character right of the caret
-                    // and leaves the caret where it is.
-                    if (mShiftPressed)
+                    // and leaves the caret where it is; at the end of the text there is none.
+                    if (mShiftPressed && mCaretIndex < mText.Length)
                     {
                         mSelectionStartIndex = mCaretIndex;
                         mSelectionEndIndex = mSelectionStartIndex + 1;
@@ -413,9 +414,10 @@ namespace _lanbeTo
                         {
                             string selectedtext = mText.Substring(
                                                   mSelectionStartIndex,
-                                                  mSelectionEndIndex);
+                                                  mSelectionEndIndex - mSelectionStartIndex);
 
-                            mText = mText.Replace(selectedtext, replaceString);
+                            mText = mText.Remove(mSelectionStartIndex, selectedtext.Length)
+                                         .Insert(mSelectionStartIndex, replaceString);
                             mCaretIndex = mText.Length;
                             mSelectionStartIndex = -1;
                         }
@@ -447,10 +449,10 @@ namespace _lanbeTo
                             {
                                 string selectedtext = mText.Substring(
                                                       mSelectionStartIndex,
-                                                      mSelectionEndIndex);
+                                                      mSelectionEndIndex - mSelectionStartIndex);
 
-                                mText = mText.Replace(selectedtext,
-                                                      theNumber.ToString());
+                                mText = mText.Remove(mSelectionStartIndex, selectedtext.Length)
+                                             .Insert(mSelectionStartIndex, theNumber.ToString());
                                 mCaretIndex = mText.Length;
                                 mSelectionStartIndex = -1;
                             }
@@ -529,8 +531,11 @@ namespace _lanbeTo
             {
                 SelectAll();
                 mDrawCaret = true;
-                // a new 500 ms timer is made on each enter; each tick flips the caret phase, so
-                // the caret blinks with a 1 s period until OnTextBoxLeave stops it.
+                // a new 500 ms timer is made on each enter, replacing the last one; each tick
+                // flips the caret phase, so the caret blinks with a 1 s period until
+                // OnTextBoxLeave stops it.
+                if (mDrawCaretTimer != null)
+                    mDrawCaretTimer.Dispose();
                 mDrawCaretTimer = new System.Windows.Forms.Timer();
                 mDrawCaretTimer.Interval = 500;
                 mDrawCaretTimer.Tick += new EventHandler(DrawCaretTimerTick);
@@ -626,9 +631,7 @@ namespace _lanbeTo
                 string selectedText = mText.Substring(mSelectionStartIndex,
                                       mSelectionEndIndex - mSelectionStartIndex);
                 firstText = mText.Substring(0, mSelectionStartIndex);
-                restText = mText.Substring(mSelectionEndIndex -
-                                           mSelectionStartIndex,
-                                           mText.Length - mSelectionEndIndex);
+                restText = mText.Substring(mSelectionEndIndex);
 
                 textSize = e.Graphics.MeasureString(firstText, this.Font);
                 selectedTextSize = e.Graphics.MeasureString(selectedText, this.Font);
@@ -649,6 +652,7 @@ namespace _lanbeTo
                              selectedTextSize.Width,
                              selectedTextSize.Height + 8 * mSizePercentage), 
                              mFormat);
+                whiteBrush.Dispose();
             }
             color = this.Enabled ? Color.Black : Color.White;
 
@@ -660,7 +664,7 @@ namespace _lanbeTo
             // draw first text
             if (mSelectionStartIndex > 0)
             {
-                g.DrawString(mText, this.Font, textBrush,
+                g.DrawString(firstText, this.Font, textBrush,
                              new RectangleF(2 * mSizePercentage,
                              -2 * mSizePercentage,
                              textSize.Width,
@@ -671,7 +675,7 @@ namespace _lanbeTo
             // draw second text
             g.DrawString(restText, this.Font, textBrush,
                          new RectangleF(2 * mSizePercentage +
-                                        selectedTextSize.Width +
+                                        textSize.Width +
                                         selectedTextSize.Width,
                          -2 * mSizePercentage,
                                         fullTextSize.Width,
