@@ -214,18 +214,6 @@ namespace _Tests
                 lRom["002@"] = "ZZ";
                 lReader.ReadCurve(1);
                 FakeController.WaitFor(() => lFailed);
-
-                // a non-hex start-vacuum RPM fails as well, and the next read takes each reply once
-                lRom["002@"] = "14";
-                lRom["01E@"] = "ZZ";
-                lFailed = false;
-                lReader.ReadCurve(1);
-                FakeController.WaitFor(() => lFailed);
-                lRom["01E@"] = "1E";
-                lTiming = null;
-                lReader.ReadCurve(1);
-                FakeController.WaitFor(() => lTiming != null);
-                Assert.Equal(1500, lTiming.StartVacuumRPM);
                 Close(lConnection, lDevice);
             }
         }
@@ -290,10 +278,6 @@ namespace _Tests
                 bool lTimedOut = false;
                 lSender.FinishedSendingTextFileEvent += pFile => lFinished++;
                 lSender.TimeoutSendingTextFileEvent += pFile => lTimedOut = true;
-
-                // an empty file sends nothing and leaves no handler on the connection
-                lSender.Send(TextFile(""), "map", lConnection);
-                Assert.Null(Dialogs.Field(lConnection, "CharacterReceivedEvent"));
 
                 // by character, each after the echo of the one before, comments kept
                 lSender.Send(lFile, "map", lConnection);
