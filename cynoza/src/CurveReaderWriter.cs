@@ -280,8 +280,7 @@ namespace _cynoza
                                 }
                                 else
                                 {
-                                    int index0 = mReadPoint.Index + 1;
-                                    mReadPoint = new CurvePoint(index0);
+                                    mReadPoint = new CurvePoint(mReadPoint.Index + 1);
                                 }
                             }
 
@@ -340,25 +339,24 @@ namespace _cynoza
         }
 
         /// <summary>
-        /// Builds the row as two hex digits, the field as one hex digit, then "@"; offsetRom
-        /// receives the field and fieldIndex the row. A field past 15 moves to the next row: (2,
-        /// 17) gives "031@" and (1, 14) gives "01E@". Fields must stay below 32 to remain one
-        /// digit.
+        /// Builds the row as two hex digits, the field as one hex digit, then "@". A field past 15
+        /// moves to the next row: (2, 17) gives "031@" and (1, 14) gives "01E@". Fields must stay
+        /// below 32 to remain one digit.
         /// </summary>
         private string GetReadCommand(int pOffsetROM, int pFieldIndex)
         {
-            int offsetRom = pFieldIndex;
+            int field = pFieldIndex;
 
-            int fieldIndex = pOffsetROM;
+            int row = pOffsetROM;
             if (pFieldIndex > 15)
             {
-                offsetRom -= 16;
-                fieldIndex++;
+                field -= 16;
+                row++;
             }
 
-            string firstPart = string.Format("{0:X}", fieldIndex);
+            string firstPart = string.Format("{0:X}", row);
             firstPart = firstPart.PadLeft(2, '0');
-            string secondPart = string.Format("{0:X}", offsetRom);
+            string secondPart = string.Format("{0:X}", field);
             return firstPart + secondPart + "@";
         }
     

@@ -287,7 +287,7 @@ namespace _cynoza
                         mDataReceivedEvent = new EventWaitHandle(false, EventResetMode.AutoReset);
                         // Event mask 1 is the only notification asked for. The read loop relies on
                         // it and on its 100 ms wait timeout.
-                        UInt32 lEvents = (UInt32) 1;
+                        UInt32 lEvents = 1;
                         mStatus = mFTDI.SetEventNotification(lEvents, mDataReceivedEvent);
                         if (mStatus != FTDI.FT_STATUS.FT_OK)
                         {
@@ -463,10 +463,9 @@ namespace _cynoza
                             mConnectedDevice = null;
                             mStatus = mFTDI.CyclePort();
                             
-                            // The sleep reuses the 1000 error-count constant as a pause of 1000
-                            // ms. The lock is held for that whole second, so Connect, Disconnect
-                            // and the update pass all wait behind it.
-                            Thread.Sleep(mNrCharsBeforeError);
+                            // The lock is held for that whole second, so Connect, Disconnect and
+                            // the update pass all wait behind it.
+                            Thread.Sleep(1000);
                             mDeviceInterferenceTimer.Elapsed -= DeviceInterferenceUpdate;
                             mDeviceInterferenceTimer.Stop();
                             mDeviceInterferenceTimer.Dispose();
@@ -592,7 +591,7 @@ namespace _cynoza
         private static string ReadCharacter(char pChar)
         {
             // A BEL char (7) plays the system beep and is dropped from the text passed on.
-            if (pChar == (char)7)
+            if (pChar == '\a')
             {
                 SystemSounds.Beep.Play();
                 return "";

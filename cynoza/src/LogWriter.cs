@@ -27,10 +27,9 @@ namespace _cynoza
 				stringBuilder.Append(DateTime.Now.ToString("HH:mm:ss"));
 				stringBuilder.Append(" ");
 				stringBuilder.Append(pText);
-				string str = stringBuilder.ToString();
 				if (mLogWriter != null)
 				{
-					mLogWriter.WriteLine(str);
+					mLogWriter.WriteLine(stringBuilder.ToString());
 					mLogWriter.Flush();
 				}
 			}

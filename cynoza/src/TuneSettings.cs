@@ -99,8 +99,7 @@ namespace _cynoza
 			};
 			 mReadSettingsTimeoutTimer.Elapsed += OnFailureReadSettings;
 			 mReadSettingsTimeoutTimer.Start();
-			bool flag = mConnection.WriteMultiChar("\rv@\r");
-			if (!flag)
+			if (!mConnection.WriteMultiChar("\rv@\r"))
 			{
 				pLogWriter.Log("ReadSettings: Failed to write v@");
 				 // The arguments are null; the failure handler does not read them.
@@ -110,7 +109,7 @@ namespace _cynoza
 
 		public void OnCharacterReceived(string pChar)
 		{
-			mReceivedSettings = string.Concat(mReceivedSettings, pChar);
+			mReceivedSettings += pChar;
 			// Characters count as the reply only after the command string appears in the received
 			// text. It is then stripped, so only the reply stays in the buffer.
 			if (mReceivedSettings.Contains("\rv@\r"))
@@ -120,11 +119,8 @@ namespace _cynoza
 			}
 			if (mReceivedSettingsCommand)
 			{
-				string str = pChar;
-				int length = str.Length;
-				for (int i = 0; i < length; i++)
+				foreach (char chr in pChar)
 				{
-					char chr = str[i];
 					// The reply ends at a space, CR or form feed once the buffer holds at least 14
 					// characters.
 					if ((chr == ' ' || chr == '\r' || chr == '\f') && mReceivedSettings.Length >= 14)
@@ -137,18 +133,18 @@ namespace _cynoza
 							}
 							mReading = false;
 						}
-						mLogWriter.Log(string.Concat("ReadSettings: Succesfully read settings : ", mReceivedSettings));
+						mLogWriter.Log("ReadSettings: Succesfully read settings : " + mReceivedSettings);
 						// Fields are split on '-': the first is the version, the second the
 						// cylinder count.
-						string[] strArrays = mReceivedSettings.Split("-".ToCharArray(), 10);
-						mVersion = strArrays[0];
+						string[] fields = mReceivedSettings.Split("-".ToCharArray(), 10);
+						mVersion = fields[0];
 						if (!mVersion.Contains("."))
 						{
 							// Only the first two characters are used; "12" and "123" both become
 							// "1.2".
-							mVersion = string.Concat(mVersion[0], ".", mVersion[1]);
+							mVersion = mVersion[0] + "." + mVersion[1];
 						}
-						mNrCylinders = strArrays[1];
+						mNrCylinders = fields[1];
 						mConnection.CharacterReceivedEvent -= OnCharacterReceived;
 						mReadSettingsTimeoutTimer.Elapsed -= OnFailureReadSettings;
 						mReadSettingsTimeoutTimer.Stop();

@@ -300,9 +300,7 @@ namespace _cynoza
                 {
                     // Decoding happens only when at least one byte parsed; otherwise the empty
                     // string below is returned.
-                    string s = ReverseSerialNumber(System.Text.Encoding.UTF8.GetString(bytes).Trim());
-
-                    return s;
+                    return ReverseSerialNumber(System.Text.Encoding.UTF8.GetString(bytes).Trim());
                 }
             }
             else 

@@ -42,22 +42,15 @@ namespace _cynoza
 		{
 			// Resource name is "_" + calling assembly name + "." + pXsdResource; e.g. assembly
 			// "Foo" with "a.xsd" gives "_Foo.a.xsd".
-			string str = string.Concat("_", Assembly.GetCallingAssembly().GetName().Name, ".", pXsdResource);
+			string resourceName = "_" + Assembly.GetCallingAssembly().GetName().Name + "." + pXsdResource;
 
-			Stream manifestResourceStream = Assembly.GetCallingAssembly().GetManifestResourceStream(str);
+			Stream manifestResourceStream = Assembly.GetCallingAssembly().GetManifestResourceStream(resourceName);
 			XmlSchema xmlSchema = XmlSchema.Read(manifestResourceStream, fSchema_ValidationEventHandler);
 			manifestResourceStream.Close();
 
 			// An exception from Add is passed on to the caller, so no validation runs without
 			// the schema.
-			try
-			{
-				fSchema.Add(xmlSchema);
-			}
-			catch (Exception)
-			{
-				throw;
-			}
+			fSchema.Add(xmlSchema);
 			// The shared set keeps one subscription of the handler, however many instances there
 			// are.
 			fSchema.ValidationEventHandler -= fSchema_ValidationEventHandler;
@@ -133,8 +126,7 @@ namespace _cynoza
 						fErrorList.Add(new XmlError(exception.Message, exception));
 						return;
 					}
-					XmlException xmlException = (XmlException)exception;
-					fErrorList.Add(new XmlError(exception.Message, xmlException));
+					fErrorList.Add(new XmlError(exception.Message, (XmlException)exception));
 				}
 			}
 		}
