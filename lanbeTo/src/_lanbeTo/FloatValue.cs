@@ -250,8 +250,7 @@ namespace _lanbeTo
         {
             // The data arrives as hexadecimal text, e.g. "1F" gives 31; text that is not hex makes
             // int.Parse throw.
-            float foo = int.Parse(pData, System.Globalization.NumberStyles.HexNumber);
-            ProcessDataUpdate(foo);
+            ProcessDataUpdate(int.Parse(pData, System.Globalization.NumberStyles.HexNumber));
         }
 
         public override void ProcessDataUpdate(float pInputValue)
@@ -307,7 +306,7 @@ namespace _lanbeTo
 
         private static float Truncate(float pValue, int pDigits)
         {
-            double pow = Math.Pow(10, (double)pDigits);
+            double pow = Math.Pow(10, pDigits);
             double Result = Math.Truncate(pow * pValue) / pow;
             return (float)Result;
 
@@ -342,7 +341,7 @@ namespace _lanbeTo
         public override void Paint(Graphics g)
         {
             Matrix itm = new Matrix();
-            itm.Translate(this.Location.X, (float)this.Location.Y);
+            itm.Translate(this.Location.X, this.Location.Y);
             g.Transform = itm;
 
             if (mDrawPicture)
@@ -429,37 +428,37 @@ namespace _lanbeTo
                     Point rLocation = new Point(0, (int)(-dotWidth / 2));
 
                     //minimum
-                    itm.Translate((float)c.X, (float)c.Y);
+                    itm.Translate(c.X, c.Y);
                     g.Transform = itm;
                     g.RotateTransform(minRotation);
                     g.DrawEllipse(Pens.Red, ht, rLocation.Y, dotWidth, dotWidth);
                     g.FillEllipse(Brushes.Red, ht, rLocation.Y, dotWidth, dotWidth);
                     g.RotateTransform(-minRotation);
-                    itm.Translate((float)-c.X, (float)-c.Y);
+                    itm.Translate(-c.X, -c.Y);
                     g.Transform = itm;
 
                     //maximum
-                    itm.Translate((float)c.X, (float)c.Y);
+                    itm.Translate(c.X, c.Y);
                     g.Transform = itm;
                     g.RotateTransform(maxRotation);
                     g.DrawEllipse(Pens.Red, ht, rLocation.Y, dotWidth, dotWidth);
                     g.FillEllipse(Brushes.Red, ht, rLocation.Y, dotWidth, dotWidth);
                     g.RotateTransform(-maxRotation);
-                    itm.Translate((float)-c.X, (float)-c.Y);
+                    itm.Translate(-c.X, -c.Y);
                     g.Transform = itm;
                 }
 
                 // The needle is centred on x and hangs from the pivot, so rotation turns it about
                 // its top end.
                 Point needleLocation = new Point(-mNeedleImage.Size.Width / 2, 0);
-                itm.Translate((float)c.X, (float)c.Y);
+                itm.Translate(c.X, c.Y);
                 g.Transform = itm;
                 // A full-scale value turns the needle 270 degrees.
                 float rotation = mDisplayFraction * 270;
                 g.RotateTransform(rotation);
                 g.DrawImageUnscaled(mNeedleImage, needleLocation.X, needleLocation.Y);
                 g.RotateTransform(-rotation);
-                itm.Translate((float)-c.X, (float)-c.Y);
+                itm.Translate(-c.X, -c.Y);
                 g.Transform = itm;
             }
             else
@@ -476,7 +475,7 @@ namespace _lanbeTo
                 f.Dispose();
             }
 
-            itm.Translate(-this.Location.X, (float)-this.Location.Y);
+            itm.Translate(-this.Location.X, -this.Location.Y);
             g.Transform = itm;
             itm.Dispose();
             g.ResetClip();

@@ -89,8 +89,7 @@ namespace _lanbeTo
         public override void DataUpdate(string pData)
         {
             // Hex text, so "3" lights both; a value above 3 is drawn with both lights off.
-            float foo = int.Parse(pData, System.Globalization.NumberStyles.HexNumber);
-            SetInputValue(foo);
+            SetInputValue(int.Parse(pData, System.Globalization.NumberStyles.HexNumber));
         }
 
         public override void ResetToDefault()
@@ -136,18 +135,18 @@ namespace _lanbeTo
 
             Matrix itm = new Matrix();
             // Each light is drawn at its own location, with no offset from the control location.
-            itm.Translate((float)mLocationE.X, (float)mLocationE.Y);
+            itm.Translate(mLocationE.X, mLocationE.Y);
             g.Transform = itm;
             g.DrawImageUnscaled(imgE, 0, 0);
             //reset
-            itm.Translate((float)-mLocationE.X, (float)-mLocationE.Y);
+            itm.Translate(-mLocationE.X, -mLocationE.Y);
 
             Matrix itm2 = new Matrix();
-            itm2.Translate((float)mLocationL.X, (float)mLocationL.Y);
+            itm2.Translate(mLocationL.X, mLocationL.Y);
             g.Transform = itm2;
             g.DrawImageUnscaled(imgL, 0, 0);
             //reset
-            itm2.Translate((float)-mLocationL.X, (float)-mLocationL.Y);
+            itm2.Translate(-mLocationL.X, -mLocationL.Y);
             g.Transform = itm2;
             itm.Dispose();
             itm2.Dispose();

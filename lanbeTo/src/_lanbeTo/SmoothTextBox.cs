@@ -352,7 +352,7 @@ namespace _lanbeTo
 
                         if (newValue >= mMinInputValue)
                         {
-                            mValue = (float)newValue;
+                            mValue = newValue;
                             mText = mValue.ToString(mDisplayFormat);
                             mLastValue = mValue;
                             mCaretIndex = mText.Length;
