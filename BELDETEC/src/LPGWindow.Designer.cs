@@ -49,7 +49,7 @@ namespace _BELDETEC
             this.mDockPanel.SuspendLayout();
             this.SuspendLayout();
             // 
-            // menuStrip1
+            // mMenuStrip
             // 
             this.mMenuStrip.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.fileToolStripMenuItem,

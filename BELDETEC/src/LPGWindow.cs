@@ -174,16 +174,16 @@ namespace _BELDETEC
         private void ShowDeviceInstallationDialogDoWork(object sender, DoWorkEventArgs e)
         {
             mShowDeviceInstallationDialog.Dispose();
-            mDetectDriverInstallationDialogDialog = new DetectDriverInstallationDialog();
-            mDetectDriverInstallationDialogDialog.BringToFront();
-            mDetectDriverInstallationDialogDialog.TopMost = true;
-            mDetectDriverInstallationDialogDialog.ShowDialog();
+            mDetectDriverInstallationDialog = new DetectDriverInstallationDialog();
+            mDetectDriverInstallationDialog.BringToFront();
+            mDetectDriverInstallationDialog.TopMost = true;
+            mDetectDriverInstallationDialog.ShowDialog();
 
-            if (mDetectDriverInstallationDialogDialog.DialogResult == DialogResult.Cancel)
+            if (mDetectDriverInstallationDialog.DialogResult == DialogResult.Cancel)
             {
                 OnFormClosing(null, null);
             }
-            else if (mDetectDriverInstallationDialogDialog.DialogResult == DialogResult.OK)
+            else if (mDetectDriverInstallationDialog.DialogResult == DialogResult.OK)
             {
                 mDeviceConnection.StartDiscovering();
             }
@@ -444,7 +444,7 @@ namespace _BELDETEC
                         }
                         // Character 12 (form feed) and backspace are dropped and never reach the
                         // token buffer.
-                        case (char)12:
+                        case '\f':
                             break;
                         default:
                         {
@@ -828,7 +828,7 @@ namespace _BELDETEC
         private readonly LPGWindowSettings mWindowSettings;
         private System.Timers.Timer mDeviceUpdateTimer;
         private readonly DeviceConnection mDeviceConnection;
-        private DetectDriverInstallationDialog mDetectDriverInstallationDialogDialog;
+        private DetectDriverInstallationDialog mDetectDriverInstallationDialog;
         private bool mDrawPicture = true;
         private readonly System.Timers.Timer mResizeTimer;
         private readonly System.Timers.Timer mWarningTimer;
