@@ -60,6 +60,7 @@ namespace _Tests
 
                 // connected again at once: the new reader alone takes the data
                 lConnection.Connect(lDevice, 19200, 16, true);
+                FakeController.WaitFor(() => lController.Connections == 2);
                 var lThreads = new HashSet<int>();
                 lConnection.CharacterReceivedEvent += pChars => { lock (lThreads) lThreads.Add(Thread.CurrentThread.ManagedThreadId); };
                 lReceived = "";
